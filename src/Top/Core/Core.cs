@@ -518,7 +518,7 @@ namespace Top.Core
 
 			try
 			{
-				AddPeer("203.0.113.10:2712");
+				AddPeer(settings.defaultPeer);
 			}
 			catch (Exception ex)
 			{
@@ -732,7 +732,7 @@ namespace Top.Core
 						File.Delete(fileTorrent.Path);
 					}
 				}
-				Utils.StartProcess(Application.StartupPath);
+				Utils.StartProcess(Application.ExecutablePath);
 				p.Kill();
 			}
 		}

@@ -74,10 +74,11 @@ namespace Top.Core
         private int minTimeBetweenReviews_;
         /// <summary>
         /// Public fields with no persisting setter: the two tracker URLs reach the file only
-        /// through updateSettings.
+        /// through updateSettings, like the default peer address.
         /// </summary>
         public string urlTorrentTracker;
         public string urlReserveTracker;
+        public string defaultPeer;
         private string torrents_;
         private Proxy proxy_;
         private int intervalUpdate_;
@@ -359,6 +360,7 @@ namespace Top.Core
             
             file.WriteValue("URL", "Tracker", this.urlTorrentTracker);
             file.WriteValue("URL", "ReserveTracker", this.urlReserveTracker);
+            file.WriteValue("URL", "DefaultPeer", this.defaultPeer);
             file.WriteValue("URL", "Torrents", this.torrents_);
 
             file.WriteValue("Updater", "Link", this.updateLink_);
@@ -407,6 +409,7 @@ namespace Top.Core
             
             this.urlTorrentTracker = file.ReadValue("URL", "Tracker", "");
             this.urlReserveTracker = file.ReadValue("URL", "ReserveTracker", "");
+            this.defaultPeer = file.ReadValue("URL", "DefaultPeer", "203.0.113.10:2712");
             this.torrents_ = file.ReadValue("URL", "Torrents", "");
             
             this.updateLink_ = file.ReadValue("Updater", "Link", "");

@@ -84,11 +84,9 @@ namespace MonoTorrent.GUI.View.Control
                 return;
             }
 
-            using (e.Graphics)
-            {
-                // The drawable receives the cell's bounds and paints the whole cell itself.
-                imgItem.Drawable.Draw(e.Graphics, e.Bounds);
-            }
+            // The drawable receives the cell's bounds and paints the whole cell itself. The Graphics
+            // belongs to the list and draws the cells after this one, so it is not disposed here.
+            imgItem.Drawable.Draw(e.Graphics, e.Bounds);
         }
     }
 }
