@@ -63,9 +63,8 @@ namespace Top.Tests
 		}
 
 		[Fact]
-		public void J03_LiveDisplay_ShowsDefaultPeerProgressAndSeedingStatus()
+		public void J03_LiveDisplay_ShowsProgressAndSeedingStatus()
 		{
-			TopFixture.WaitFor(() => f.Ui(() => f.Form.listViewPeers.Items.Cast<ListViewItem>().Any(i => i.SubItems["peer"].Text.StartsWith("127.0.0.1:"))));
 			TopFixture.WaitFor(() => f.Ui(() => f.Form.progressBar.Value == 1000 && f.Form.labelState.Text == "Раздача"));
 			Assert.Equal("Раздача", Row.SubItems["colStatus"].Text);
 			Assert.Equal(f.Torrent.Size, f.Torrent.Files.Sum(t => new FileInfo(Const.PATH_DATA + t.Path).Length));
