@@ -11,17 +11,17 @@ using System.Text;
 
 namespace MonoTorrent.Common
 {
-	/// <summary>Состояние торрента. Порядок менять нельзя: Core индексирует им массив</summary>
+	// Состояние торрента. Порядок менять нельзя: Core индексирует им массив
 	public enum TorrentState { Stopped, Paused, Downloading, Seeding, Hashing, Stopping }
 
-	/// <summary>SHA-1 от байтов словаря info</summary>
+	// SHA-1 от байтов словаря info
 	public class InfoHash
 	{
 		internal InfoHash(byte[] hash) { Hash = hash; }
 		public byte[] Hash { get; }
 	}
 
-	/// <summary>Файл торрента; Path — путь относительно каталога сохранения</summary>
+	// Файл торрента; Path — путь относительно каталога сохранения
 	public class TorrentFile
 	{
 		public string Path { get; internal set; }
@@ -50,7 +50,7 @@ namespace MonoTorrent.Common
 			return t;
 		}
 
-		/// <summary>Скачивает .torrent по HTTP в папку folder и загружает его оттуда</summary>
+		// Скачивает .torrent по HTTP в папку folder и загружает его оттуда
 		public static Torrent Load(Uri url, string folder)
 		{
 			string name = System.IO.Path.GetFileName(url.LocalPath);
@@ -105,12 +105,12 @@ namespace MonoTorrent.Common
 		}
 	}
 
-	/// <summary>Разбор bencode: long, byte[], List&lt;object&gt;, Dictionary&lt;string, object&gt;</summary>
+	// Разбор bencode: long, byte[], List<object>, Dictionary<string, object>
 	internal class BDecoder
 	{
 		readonly byte[] d;
 		int p;
-		/// <summary>Границы словаря info верхнего уровня</summary>
+		// Границы словаря info верхнего уровня
 		public int InfoStart = -1, InfoEnd;
 
 		public BDecoder(byte[] data) { d = data; }

@@ -49,7 +49,7 @@ namespace MonoTorrent.Client
 		public PeerId ID { get; }
 	}
 
-	/// <summary>Блок 16 КиБ куска</summary>
+	// Блок 16 КиБ куска
 	public class Block
 	{
 		internal Block(Piece p, int o, int n) { Piece = p; Offset = o; Length = n; }
@@ -61,7 +61,7 @@ namespace MonoTorrent.Client
 		public bool Written { get; internal set; }
 	}
 
-	/// <summary>Скачиваемый кусок</summary>
+	// Скачиваемый кусок
 	public class Piece
 	{
 		internal readonly Block[] Blocks;
@@ -87,7 +87,7 @@ namespace MonoTorrent.Client
 		internal void Fire(int kind, BlockEventArgs e) => TorrentManager.Fire(kind == 0 ? BlockRequested : kind == 1 ? BlockReceived : BlockRequestCancelled, this, e);
 	}
 
-	/// <summary>Подключённые сиды и личи; Available — все известные адреса</summary>
+	// Подключённые сиды и личи; Available — все известные адреса
 	public class PeerCounts { public int Seeds, Leechs, Available; }
 
 	public class ClientEngine : IDisposable
@@ -95,10 +95,10 @@ namespace MonoTorrent.Client
 		readonly List<TorrentManager> managers = new List<TorrentManager>();
 		Timer timer;
 		internal readonly EngineSettings Settings;
-		/// <summary>Свой peer_id у каждого движка: "-TP0100-" и 12 цифр</summary>
+		// Свой peer_id у каждого движка: "-TP0100-" и 12 цифр
 		internal readonly byte[] PeerIdBytes;
 
-		/// <summary>Второй аргумент (у Core пустая строка) не используется</summary>
+		// Второй аргумент (у Core пустая строка) не используется
 		public ClientEngine(EngineSettings settings, string unused)
 		{
 			Settings = settings ?? new EngineSettings();
@@ -107,7 +107,7 @@ namespace MonoTorrent.Client
 		}
 
 		public bool IsRunning { get; private set; }
-		/// <summary>Раз в секунду, пока движок запущен (из фонового потока)</summary>
+		// Раз в секунду, пока движок запущен (из фонового потока)
 		public event EventHandler<StatsUpdateEventArgs> StatsUpdate;
 
 		public void Register(TorrentManager m)
@@ -165,7 +165,7 @@ namespace MonoTorrent.Client
 		public PieceManager PieceManager { get; } = new PieceManager();
 		public TrackerManager TrackerManager { get; }
 		public InfoHash GetInfoHash() => Torrent.InfoHash;
-		/// <summary>Готовность в процентах, 0..100</summary>
+		// Готовность в процентах, 0..100
 		public double Progress => have.Length == 0 ? 100 : haveCount * 100.0 / have.Length;
 		public bool Complete => haveCount == have.Length;
 		public PeerCounts Peers
@@ -178,7 +178,7 @@ namespace MonoTorrent.Client
 		public event EventHandler<PeerConnectionEventArgs> PeerConnected, PeerDisconnected;
 		public event EventHandler<PieceHashedEventArgs> PieceHashed;
 
-		/// <summary>Добавляет адрес пира; соединение устанавливается в ближайшую секунду</summary>
+		// Добавляет адрес пира; соединение устанавливается в ближайшую секунду
 		public void AddPeers(Peer peer) { AddPeers(new[] { peer }); }
 
 		internal void AddPeers(IEnumerable<Peer> peers)
@@ -296,7 +296,7 @@ namespace MonoTorrent.Client
 			return true;
 		}
 
-		/// <summary>Пир отключился или прислал choke: его запросы снова свободны</summary>
+		// Пир отключился или прислал choke: его запросы снова свободны
 		internal void Release(PeerId c, bool gone)
 		{
 			bool was = false;
@@ -312,7 +312,7 @@ namespace MonoTorrent.Client
 			if (was) Fire(PeerDisconnected, this, new PeerConnectionEventArgs(c));
 		}
 
-		/// <summary>Держит у пира до 16 запросов блоков</summary>
+		// Держит у пира до 16 запросов блоков
 		internal void RequestMore(PeerId c)
 		{
 			var evs = new List<BlockEventArgs>();
@@ -347,7 +347,7 @@ namespace MonoTorrent.Client
 			return null;
 		}
 
-		/// <summary>Принят блок: когда кусок собран — SHA-1, запись на диск, HAVE всем пирам</summary>
+		// Принят блок: когда кусок собран — SHA-1, запись на диск, HAVE всем пирам
 		internal void OnBlock(PeerId c, int index, int begin, byte[] buf, int off, int len)
 		{
 			Piece p; Block b; bool done;
@@ -401,14 +401,14 @@ namespace MonoTorrent.Client
 
 	}
 
-	/// <summary>Чтение и запись по сквозному смещению торрента через его файлы под каталогом сохранения</summary>
+	// Чтение и запись по сквозному смещению торрента через его файлы под каталогом сохранения
 	internal class Storage
 	{
 		readonly Torrent t;
 		readonly string dir;
 		internal Storage(Torrent t, string dir) { this.t = t; this.dir = dir; }
 
-		/// <summary>false, если каких-то байт на диске нет</summary>
+		// false, если каких-то байт на диске нет
 		internal bool Read(long off, byte[] buf, int bo, int n) => Io(off, buf, bo, n, false);
 		internal void Write(long off, byte[] buf, int n) { Io(off, buf, 0, n, true); }
 
@@ -437,7 +437,7 @@ namespace MonoTorrent.Client
 			return n == 0;
 		}
 
-		/// <summary>Перед скачиванием: создать пустые файлы, обрезать слишком длинные</summary>
+		// Перед скачиванием: создать пустые файлы, обрезать слишком длинные
 		internal void Prepare()
 		{
 			lock (this)

@@ -23,7 +23,7 @@ namespace MonoTorrent.Client
 {
 	using MonoTorrent.Client.Encryption;
 
-	/// <summary>Адрес пира tcp://адрес:порт/; peer_id и шифрование не используются</summary>
+	// Адрес пира tcp://адрес:порт/; peer_id и шифрование не используются
 	public class Peer
 	{
 		public Peer(string peerId, Uri connectionUri, EncryptionTypes encryption) { ConnectionUri = connectionUri; }
@@ -33,7 +33,7 @@ namespace MonoTorrent.Client
 		public override string ToString() => ConnectionUri.Host + ":" + ConnectionUri.Port;
 	}
 
-	/// <summary>Счётчики байт и скорость (байт/с), усреднённая по секундным замерам</summary>
+	// Счётчики байт и скорость (байт/с), усреднённая по секундным замерам
 	public class ConnectionMonitor
 	{
 		long dd, du, pd, pu, lastDown, lastUp;
@@ -68,7 +68,7 @@ namespace MonoTorrent.Client
 		internal void Reset() { lock (this) DownloadSpeed = UploadSpeed = 0; }
 	}
 
-	/// <summary>Программа пира по peer_id: стиль Azureus (-XXvvvv-) или Mainline (A2-1-36-0-)</summary>
+	// Программа пира по peer_id: стиль Azureus (-XXvvvv-) или Mainline (A2-1-36-0-)
 	public class Software
 	{
 		static readonly Dictionary<string, string> names = new Dictionary<string, string> {
@@ -87,7 +87,7 @@ namespace MonoTorrent.Client
 		public override string ToString() => (Client + " " + version).Trim();
 	}
 
-	/// <summary>Соединение с пиром: поток чтения сообщений и поток записи из очереди</summary>
+	// Соединение с пиром: поток чтения сообщений и поток записи из очереди
 	public class PeerId
 	{
 		readonly TorrentManager m;
@@ -117,19 +117,19 @@ namespace MonoTorrent.Client
 		public string PeerID { get; }
 		public Software ClientApp { get; }
 		public bool IsSeeder => seeder;
-		/// <summary>Пир не даёт нам качать (choke)</summary>
+		// Пир не даёт нам качать (choke)
 		public bool IsChoking => peerChoking;
-		/// <summary>Пир хочет качать у нас</summary>
+		// Пир хочет качать у нас
 		public bool IsInterested => peerInterested;
-		/// <summary>Наши запросы блоков к пиру, ещё без ответа</summary>
+		// Наши запросы блоков к пиру, ещё без ответа
 		public int IsRequestingPiecesCount { get { lock (m.sync) return requests.Count; } }
-		/// <summary>Отправлено пиру блоков</summary>
+		// Отправлено пиру блоков
 		public int PiecesSent { get; private set; }
 		public bool SupportsFastPeer => (reserved[27] & 4) != 0;
 		public ConnectionMonitor Monitor { get; } = new ConnectionMonitor();
 		public override string ToString() => endpoint;
 
-		/// <summary>Как в URL: безопасные символы как есть, остальное %XX</summary>
+		// Как в URL: безопасные символы как есть, остальное %XX
 		internal static string Esc(byte[] b) => string.Concat(b.Select(x => x < 128 && (char.IsLetterOrDigit((char)x) || "-_.~".IndexOf((char)x) >= 0) ? ((char)x).ToString() : "%" + x.ToString("X2")));
 
 		internal static bool IsHandshake(byte[] h) => h[0] == 19 && Encoding.ASCII.GetString(h, 1, 19) == "BitTorrent protocol";
@@ -148,7 +148,7 @@ namespace MonoTorrent.Client
 			finally { tc.Close(); lock (m.sync) p.busy = false; }
 		}
 
-		/// <summary>Рукопожатие. Исходящее (p != null) ждёт ответ целиком; у входящего слушатель уже прочёл 48 байт (до info hash)</summary>
+		// Рукопожатие. Исходящее (p != null) ждёт ответ целиком; у входящего слушатель уже прочёл 48 байт (до info hash)
 		internal static void Shake(TorrentManager m, Socket s, Peer p, byte[] h)
 		{
 			int g;
@@ -193,8 +193,7 @@ namespace MonoTorrent.Client
 
 		internal void Send(byte[] msg)
 		{
-			if (closed) return;
-			try { outq.Add(msg); } catch (InvalidOperationException) { }
+			try { if (!closed) outq.Add(msg); } catch (InvalidOperationException) { }
 		}
 
 		void WriteLoop()
@@ -258,7 +257,8 @@ namespace MonoTorrent.Client
 				case 1: peerChoking = false; m.RequestMore(this); break;
 				case 2:
 					peerInterested = true;
-					if (amChoking) { amChoking = false; Send(Msg(1)); }
+					if (amChoking) Send(Msg(1));
+					amChoking = false;
 					break;
 				case 3: peerInterested = false; break;
 				case 4:
@@ -283,9 +283,7 @@ namespace MonoTorrent.Client
 					if (seeder && m.Complete) { Close(); return; }
 					UpdateInterest();
 					break;
-				case 6:
-					if (len >= 13) Serve(Get(msg, 1), Get(msg, 5), Get(msg, 9));
-					break;
+				case 6: if (len >= 13) Serve(Get(msg, 1), Get(msg, 5), Get(msg, 9)); break;
 				case 7:
 					if (len < 9) break;
 					lastData = DateTime.UtcNow;
@@ -308,7 +306,7 @@ namespace MonoTorrent.Client
 			PiecesSent++;
 		}
 
-		/// <summary>interested, если у пира есть нужные нам куски, иначе not interested</summary>
+		// interested, если у пира есть нужные нам куски, иначе not interested
 		internal void UpdateInterest()
 		{
 			bool want = false;
@@ -322,7 +320,7 @@ namespace MonoTorrent.Client
 			if (want) m.RequestMore(this);
 		}
 
-		/// <summary>Раз в секунду: скорость, keep-alive, разрыв зависших соединений</summary>
+		// Раз в секунду: скорость, keep-alive, разрыв зависших соединений
 		internal void Tick()
 		{
 			Monitor.Tick();
@@ -343,7 +341,7 @@ namespace MonoTorrent.Client
 		}
 	}
 
-	/// <summary>Один слушатель на порт для всех движков; входящее соединение отдаётся торренту по info hash</summary>
+	// Один слушатель на порт для всех движков; входящее соединение отдаётся торренту по info hash
 	internal class Listener
 	{
 		static readonly Dictionary<int, Listener> all = new Dictionary<int, Listener>();
@@ -354,19 +352,19 @@ namespace MonoTorrent.Client
 		internal static void Register(TorrentManager m)
 		{
 			int port = m.Engine.Settings.ListenPort;
-			if (port <= 0 || port > 65535) return;
 			lock (all)
 			{
 				Listener l;
 				if (!all.TryGetValue(port, out l))
-				{
-					var t = new TcpListener(IPAddress.Any, port);
-					if (Environment.OSVersion.Platform == PlatformID.Unix) t.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-					try { t.Start(); }
-					catch (SocketException ex) { Trace.WriteLine("MonoTorrent: порт " + port + " занят: " + ex.Message); return; }
-					all[port] = l = new Listener(t);
-					new Thread(l.Loop) { IsBackground = true, Name = "listen " + port }.Start();
-				}
+					try
+					{
+						var t = new TcpListener(IPAddress.Any, port);
+						if (Environment.OSVersion.Platform == PlatformID.Unix) t.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+						t.Start();
+						all[port] = l = new Listener(t);
+						new Thread(l.Loop) { IsBackground = true }.Start();
+					}
+					catch (Exception ex) { Trace.WriteLine("MonoTorrent: порт " + port + ": " + ex.Message); return; }
 				if (!l.ms.Contains(m)) l.ms.Add(m);
 			}
 		}

@@ -18,12 +18,12 @@ namespace MonoTorrent.Client.Tracker
 		public Uri Uri { get; }
 		public TrackerState Status { get; private set; }
 		public TimeSpan UpdateInterval { get; private set; }
-		/// <summary>Сколько байт данных было сообщено трекеру при последнем удачном анонсе</summary>
+		// Сколько байт данных было сообщено трекеру при последнем удачном анонсе
 		public long Downloaded { get; internal set; }
 		public string FailureMessage { get; private set; }
 		public string WarningMessage { get; private set; }
 
-		/// <summary>Один анонс; возвращает пиров или null при ошибке (текст ошибки — в FailureMessage)</summary>
+		// Один анонс; возвращает пиров или null при ошибке (текст ошибки — в FailureMessage)
 		internal List<Peer> Announce(string query, int timeout)
 		{
 			Status = TrackerState.Announcing;
@@ -82,7 +82,7 @@ namespace MonoTorrent.Client.Tracker
 		public List<Tracker> GetTrackers() { lock (trackers) return new List<Tracker>(trackers); }
 	}
 
-	/// <summary>Анонсы торрента: started при запуске, затем по интервалу трекера, completed, stopped</summary>
+	// Анонсы торрента: started при запуске, затем по интервалу трекера, completed, stopped
 	public class TrackerManager
 	{
 		readonly TorrentManager m;
@@ -108,7 +108,7 @@ namespace MonoTorrent.Client.Tracker
 		}
 
 		public List<TrackerTier> TrackerTiers { get; } = new List<TrackerTier>();
-		/// <summary>Последний ответивший трекер (или первый, если не ответил ни один); null — трекеров нет</summary>
+		// Последний ответивший трекер (или первый, если не ответил ни один); null — трекеров нет
 		public Tracker CurrentTracker { get; private set; }
 
 		internal void Start()
