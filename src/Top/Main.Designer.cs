@@ -40,6 +40,7 @@ namespace Top
 			this.notifyIcon = new System.Windows.Forms.NotifyIcon(this.components);
 			this.trayMenu = new System.Windows.Forms.ContextMenuStrip(this.components);
 			this.exitMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+			this.updateTimer = new System.Windows.Forms.Timer(this.components);
 			this.colName = new System.Windows.Forms.ColumnHeader();
 			this.colSize = new System.Windows.Forms.ColumnHeader();
 			this.colProgressBar = new System.Windows.Forms.ColumnHeader();
@@ -211,6 +212,10 @@ namespace Top
 			this.exitMenuItem.Name = "exitMenuItem";
 			this.exitMenuItem.Text = "Выход";
 			this.exitMenuItem.Click += new System.EventHandler(this.exitMenuItem_Click);
+			// 
+			// updateTimer
+			// 
+			this.updateTimer.Tick += new System.EventHandler(this.updateTimer_Tick);
 			this.colName.Text = "Название";
 			this.colName.Width = 160;
 			this.colSize.Text = "Размер";
@@ -312,6 +317,7 @@ namespace Top
 		private System.Windows.Forms.NotifyIcon notifyIcon;
 		private System.Windows.Forms.ContextMenuStrip trayMenu;
 		private System.Windows.Forms.ToolStripMenuItem exitMenuItem;
+		internal System.Windows.Forms.Timer updateTimer;
 		private System.Windows.Forms.ColumnHeader colName;
 		private System.Windows.Forms.ColumnHeader colSize;
 		private System.Windows.Forms.ColumnHeader colProgressBar;

@@ -34,10 +34,13 @@ namespace Top
 			core.RegisterForm(this);
 			core.RegisterNotify(notifyIcon);
 			core.Init();
+			updateTimer.Interval = core.settings.intervalUpdate;
+			updateTimer.Start();
 		}
 
 		private void Main_FormClosing(object sender, FormClosingEventArgs e)
 		{
+			updateTimer.Stop();
 			core.exit = true;
 			core.Dispose();
 			notifyIcon.Visible = false;
@@ -54,6 +57,11 @@ namespace Top
 		private void buttonInstall_Click(object sender, EventArgs e)
 		{
 			core.install(core.GetSelectedTorrent(), true);
+		}
+
+		private void updateTimer_Tick(object sender, EventArgs e)
+		{
+			core.StartLoadTorrentAsync();
 		}
 
 		private void exitMenuItem_Click(object sender, EventArgs e)

@@ -122,14 +122,19 @@ namespace Top.Tests
 		}
 
 		[Fact]
-		public void J07_Reload_StopsOldEngineLoadsAgainAndDoesNotReinstall()
+		public void J07_Reload_TimerTicksUnloadsAndLoadsAgainWithoutReinstall()
 		{
 			WaitInstalled();
 			TorrentManager old = f.Manager;
 			DateTime installedAt = File.GetLastWriteTimeUtc(f.Out + "app.txt");
-			f.Core.StartLoadTorrentAsync();
+			DateTime start = DateTime.Now;
+			f.Ui(() => { f.Form.updateTimer.Start(); return true; });
 			TopFixture.WaitFor(() => f.Manager != null && f.Manager != old);
+			f.Ui(() => { f.Form.updateTimer.Stop(); return true; });
+			Assert.True(DateTime.Now - start >= TimeSpan.FromSeconds(3));
 			Assert.False(old.Engine.IsRunning);
+			string log = f.Log();
+			Assert.DoesNotContain("Выгрузка обновлений не требуется", log.Substring(log.LastIndexOf("LoadTorrent()")));
 			WaitInstalled();
 			Assert.Equal(1, f.Ui(() => f.Form.torList.Items.Count));
 			Assert.Equal(installedAt, File.GetLastWriteTimeUtc(f.Out + "app.txt"));

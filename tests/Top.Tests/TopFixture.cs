@@ -70,7 +70,7 @@ namespace Top.Tests
 					Directory.Delete(Const.PATH_DATA + old, true);
 			File.Delete(Const.PATH_DATA + "Top.xml");
 			File.WriteAllText(Const.PATH_DATA + "config.ini", string.Join(Environment.NewLine,
-				"[Connections]", "ListenPort=" + FreePort(), "[Intervals]", "IntervalWaitInstaller=60", "TimeoutWebRequest=10",
+				"[Connections]", "ListenPort=" + FreePort(), "[Intervals]", "IntervalUpdate=3", "IntervalWaitInstaller=60", "TimeoutWebRequest=10",
 				"[URL]", "Tracker=" + Url, "ReserveTracker=" + Url, "Torrents=app.torrent", "DefaultPeer=127.0.0.1:" + seedPort,
 				"[app.torrent]", "Title=App", "OutputPath=" + Out, "RevisionPath=" + Out + "revision.txt"));
 			File.WriteAllText(Out + "revision.txt", "r42");
@@ -80,7 +80,9 @@ namespace Top.Tests
 			ui.SetApartmentState(ApartmentState.STA);
 			ui.IsBackground = true;
 			ui.Start();
-			WaitFor(() => Form != null && Form.IsHandleCreated);
+			WaitFor(() => Form != null && Form.IsHandleCreated && Ui(() => Form.updateTimer.Enabled));
+			// the reload timer runs in J07 only
+			Ui(() => { Form.updateTimer.Stop(); return true; });
 		}
 
 		public T Ui<T>(Func<T> f)
