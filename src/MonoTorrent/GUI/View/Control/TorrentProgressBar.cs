@@ -29,17 +29,18 @@ namespace MonoTorrent.GUI.View.Control
             using (SolidBrush backBrush = new SolidBrush(Color.White), 
                    textBrush = new SolidBrush(Color.Black) )
             using (StringFormat format = new StringFormat())
+            using (Font font = new Font(FontFamily.GenericSansSerif, 7.0f))
             {
                 // Places the darker end color at the right edge, with a falloff scale of 0.25.
                 barBrush.SetSigmaBellShape(1.0f,0.25f);
                 format.Alignment = StringAlignment.Center;
                 // Draw the "full" portion
-                graphics.FillRectangle(barBrush, bounds.X, bounds.Y + 2 * borderHeight, bounds.Width * prog, bounds.Height - borderHeight * 2);
+                graphics.FillRectangle(barBrush, bounds.X, bounds.Y + borderHeight, bounds.Width * prog, bounds.Height - borderHeight * 2);
                 // Draw the "remaining" portion
                 graphics.FillRectangle(backBrush, bounds.X + bounds.Width * prog, bounds.Y + borderHeight, bounds.Width - bounds.Width * prog, bounds.Height - 2 * borderHeight);
                 // Shows two decimals, for example "37.50 %", with the decimal separator taken from
                 // the current culture.
-                graphics.DrawString(String.Format("{0:0.00} %", manager.Progress), new Font(FontFamily.GenericSansSerif, 7.0f), textBrush, bounds, format);
+                graphics.DrawString(String.Format("{0:0.00} %", manager.Progress), font, textBrush, bounds, format);
             }
         }
     }
