@@ -379,12 +379,13 @@ namespace Top.Core
 
         /// <summary>
         /// Reads each key, using the given default when the key is absent, then reports whether
-        /// config.ini exists. The existence check runs last, so defaults are already applied when
-        /// it returns false.
+        /// config.ini existed. The existence check runs first, before the listenPort setter writes
+        /// the file, and defaults are still applied when it returns false.
         /// </summary>
         public bool loadSettings() // return false, если не обнаружен файл
         {
             IniFile file = new IniFile(Const.PATH_DATA + "config.ini");
+            bool IsConfigFileExist = File.Exists(Const.PATH_DATA + "config.ini");
 
             this.settingsEngine_.GlobalMaxConnections = file.readValueInt("Connections", "MaxConnections", 150);
             this.settingsEngine_.GlobalMaxDownloadSpeed = file.readValueInt("Connections", "MaxDownloadSpeed", 0);
@@ -428,8 +429,6 @@ namespace Top.Core
                 this.programSettings_[i].processes = file.ReadValue(arrName[i], "Processes");
                 this.programSettings_[i].revisionPath = file.ReadValue(arrName[i], "RevisionPath");
             }
-
-            bool IsConfigFileExist = File.Exists(Const.PATH_DATA + "config.ini");
 
             return IsConfigFileExist;
         }
