@@ -95,8 +95,14 @@ namespace Top.Tests
 		public string Log()
 		{
 			for (int i = 0; ; i++)
-				try { return File.ReadAllText(Const.PATH_DATA + "Top.xml"); }
-				catch (IOException) when (i < 20) { Thread.Sleep(50); }
+				try
+				{
+					// a read while Log saves the file can see it cut short
+					string log = File.ReadAllText(Const.PATH_DATA + "Top.xml");
+					System.Xml.Linq.XDocument.Parse(log);
+					return log;
+				}
+				catch (Exception ex) when ((ex is IOException || ex is System.Xml.XmlException) && i < 20) { Thread.Sleep(50); }
 		}
 
 		public static void WaitFor(Func<bool> done, int seconds = 60)
