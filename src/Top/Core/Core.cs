@@ -483,20 +483,20 @@ namespace Top.Core
 								ListViewItem item = new ListViewItem(tracker.Uri.ToString());
 								item.SubItems[0].Name = "name";
 								item.Tag = torMan_[torIndex];
-								ListViewItem.ListViewSubItem l2 = new ListViewItem.ListViewSubItem();
-								l2.Name = "state";
-								l2.Text = tracker.Status.ToString();
-								item.SubItems.Add(l2);
+								ListViewItem.ListViewSubItem subitem = new ListViewItem.ListViewSubItem();
+								subitem.Name = "state";
+								subitem.Text = tracker.Status.ToString();
+								item.SubItems.Add(subitem);
 
-								l2 = new ListViewItem.ListViewSubItem();
-								l2.Name = "update";
-								l2.Text = tracker.UpdateInterval.ToString();
-								item.SubItems.Add(l2);
+								subitem = new ListViewItem.ListViewSubItem();
+								subitem.Name = "update";
+								subitem.Text = tracker.UpdateInterval.ToString();
+								item.SubItems.Add(subitem);
 
-								l2 = new ListViewItem.ListViewSubItem();
-								l2.Name = "downloaded";
-								l2.Text = Utils.FormatSizeValue(tracker.Downloaded);
-								item.SubItems.Add(l2);
+								subitem = new ListViewItem.ListViewSubItem();
+								subitem.Name = "downloaded";
+								subitem.Text = Utils.FormatSizeValue(tracker.Downloaded);
+								item.SubItems.Add(subitem);
 
 								mainForm.trackerList.Items.Add(item);
 							}
@@ -598,10 +598,10 @@ namespace Top.Core
 			}
 
 			Double procent = 0;
-			int[] procentTor;
+			int[] stateCount;
 			try
 			{
-				procentTor = new int[Enum.GetNames(typeof(TorrentState)).Length];
+				stateCount = new int[Enum.GetNames(typeof(TorrentState)).Length];
 
 				lastErrorMessage = string.Empty;
 				foreach (ListViewItem item in mainForm.torList.Items)
@@ -623,7 +623,7 @@ namespace Top.Core
 							lastErrorMessage += " " + man.TrackerManager.CurrentTracker.WarningMessage;
 							lastErrorMessage += " " + Environment.NewLine;
 						}
-						procentTor[(int)man.State]++;
+						stateCount[(int)man.State]++;
 					}
 				}
 
@@ -632,7 +632,7 @@ namespace Top.Core
 			{
 				Log.e("updateStatsInfo - ошибка получения общего статуса: " + ex.Message);
 				Log.e(ex.StackTrace);
-				procentTor = new int[0];
+				stateCount = new int[0];
 			}
 
 			if (!mainForm.richTextBox.Text.Equals(lastErrorMessage.Trim()))
@@ -672,18 +672,18 @@ namespace Top.Core
 				try
 				{
 					int maxIndex = 0;
-					if (procentTor[(int)TorrentState.Downloading] > 0)
+					if (stateCount[(int)TorrentState.Downloading] > 0)
 					{
-						maxIndex = 2;
+						maxIndex = (int)TorrentState.Downloading;
 					}
-					else if (procentTor[(int)TorrentState.Hashing] > 0)
+					else if (stateCount[(int)TorrentState.Hashing] > 0)
 					{
-						maxIndex = 4;
+						maxIndex = (int)TorrentState.Hashing;
 					}
 					else
-						for (int i = 1; i < procentTor.Length; i++)
+						for (int i = 1; i < stateCount.Length; i++)
 						{
-							if (procentTor[maxIndex] < procentTor[i])
+							if (stateCount[maxIndex] < stateCount[i])
 							{
 								maxIndex = i;
 							}
@@ -744,7 +744,7 @@ namespace Top.Core
 		/// <param name="args">Необходимые аргументы</param>
 		private void OnTorrentStateChange(object sender, EventArgs args)
 		{
-			TorrentManager man = ((TorrentManager)sender);
+			TorrentManager man = (TorrentManager)sender;
 			if (mainForm != null && !mainForm.IsDisposed)
 				mainForm.Invoke(new UpdateHandler(UpdateChangeState), man);
 		}
@@ -772,7 +772,7 @@ namespace Top.Core
 		{
 			if (!mainForm.IsDisposed)
 			{
-				mainForm.Invoke(new PeerHandler(AddPeer), (PeerId)args.PeerID);
+				mainForm.Invoke(new PeerHandler(AddPeer), args.PeerID);
 			}
 		}
 
@@ -784,7 +784,7 @@ namespace Top.Core
 		public void OnPeerDisconnected(object sender, PeerConnectionEventArgs args)
 		{
 			if (mainForm != null && !mainForm.IsDisposed)
-				mainForm.Invoke(new PeerHandler(DelPeer), (PeerId)args.PeerID);
+				mainForm.Invoke(new PeerHandler(DelPeer), args.PeerID);
 		}
 
 		/// <summary>
@@ -843,7 +843,7 @@ namespace Top.Core
 
 			if (torrentMan.Monitor.DataBytesDownloaded + torrentMan.Monitor.ProtocolBytesDownloaded != 0)
 			{
-				item.SubItems["colRatio"].Text = String.Format("{0:0.00}", (float)(torrentMan.Monitor.DataBytesUploaded + torrentMan.Monitor.ProtocolBytesUploaded) / (float)(torrentMan.Monitor.DataBytesDownloaded + torrentMan.Monitor.ProtocolBytesDownloaded));
+				item.SubItems["colRatio"].Text = String.Format("{0:0.00}", (float)(torrentMan.Monitor.DataBytesUploaded + torrentMan.Monitor.ProtocolBytesUploaded) / (torrentMan.Monitor.DataBytesDownloaded + torrentMan.Monitor.ProtocolBytesDownloaded));
 			}
 			if (torrentMan.Monitor.DownloadSpeed > 0)
 			{
@@ -1367,8 +1367,7 @@ namespace Top.Core
 							}
 							else
 							{
-								var exited = p.WaitForExit(settings.IntervalWaitInstaller);
-								if (exited)
+								if (p.WaitForExit(settings.IntervalWaitInstaller))
 								{
 									loadRevision(torManager, prog);
 								}
