@@ -478,8 +478,7 @@ namespace Top.Core
                     return prgst;
                 }
             }
-            ProgramSetting temp = new ProgramSetting();
-            return temp;
+            return new ProgramSetting();
         }
 
 
