@@ -39,13 +39,12 @@ namespace MonoTorrent.GUI.View.Control
                 writtenBrush.SetSigmaBellShape(0.25f);
                 notRequestedBrush.SetSigmaBellShape(0.25f);
                 completed.SetSigmaBellShape(0.25f);
-                Rectangle r = bounds;
                 for (int i = 0; i < args.Piece.BlockCount; i++)        
                 {
                     // Each slot is shifted by its index and inset by borderHeight at the top and
                     // bottom.
-                    RectangleF blockbounds = new RectangleF(r.X + width * i, r.Y + this.borderHeight,
-                                                         width, r.Height - 2 * this.borderHeight);
+                    RectangleF blockbounds = new RectangleF(bounds.X + width * i, bounds.Y + this.borderHeight,
+                                                         width, bounds.Height - 2 * this.borderHeight);
                     // Precedence: once the whole piece is received, every slot is brown. Otherwise
                     // written beats received, received beats requested, and anything else is red.
                     if (args.Piece.AllBlocksReceived)

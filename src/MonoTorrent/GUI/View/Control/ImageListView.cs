@@ -69,7 +69,6 @@ namespace MonoTorrent.GUI.View.Control
         {
             e.DrawDefault = true;
             base.OnDrawColumnHeader(e);
-            return;
         }
 
         protected override void OnDrawSubItem(DrawListViewSubItemEventArgs e)
